@@ -62,6 +62,17 @@ namespace MelneTia.Components.AuditoryHardware.HiRes.Proxies
             set { DriverThread.Invoke(() => { base.MonitorLockEnabled = value; }); }
         }
 
+        public override int ImplantIcsID
+        {
+            get { return DriverThread.Invoke(() => base.ImplantIcsID); }
+            set { DriverThread.Invoke(() => { base.ImplantIcsID = value; }); }
+        }
+
+        public override void Relock()
+        {
+            DriverThread.Invoke(() => base.Relock());
+        }
+
         public override UserCommandResponse SendUserCommand(short command, short[] arguments)
         {
             return DriverThread.Invoke(() => base.SendUserCommand(command, arguments));
@@ -103,6 +114,17 @@ namespace MelneTia.Components.AuditoryHardware.HiRes.Proxies
         {
             get { return DriverThread.Invoke(() => base.MonitorLockEnabled); }
             set { DriverThread.Invoke(() => { base.MonitorLockEnabled = value; }); }
+        }
+
+        public override int ImplantIcsID
+        {
+            get { return DriverThread.Invoke(() => base.ImplantIcsID); }
+            set { DriverThread.Invoke(() => { base.ImplantIcsID = value; }); }
+        }
+
+        public override void Relock()
+        {
+            DriverThread.Invoke(() => base.Relock());
         }
 
         public override UserCommandResponse SendUserCommand(short command, short[] arguments)

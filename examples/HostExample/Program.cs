@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using MelneTia.Components.AuditoryHardware;
 using MelneTia.Components.AuditoryHardware.HiRes;
 using MelneTia.Components.AuditoryHardware.Stubs;
@@ -63,9 +62,7 @@ namespace HostExample
                 }
                 else
                 {
-                    // The ICS ID is a protected member of the driver base; this host reads it by reflection.
-                    object icsId = typeof(DspDriverBase).GetProperty("IcsID", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(driver);
-                    Console.WriteLine("ICS ID: 0x{0:x4}", icsId);
+                    Console.WriteLine("ICS ID: 0x{0:x4}", driver.ImplantIcsID);
                     Console.WriteLine("Tank voltage: {0:F2} V", driver.GetTankVoltage());
                 }
                 driver.TakeOffline();

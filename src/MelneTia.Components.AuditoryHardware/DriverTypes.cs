@@ -86,7 +86,7 @@ namespace MelneTia.Components.AuditoryHardware
         /// <summary>The entry that holds the name of the image that <paramref name="processorType"/> runs.</summary>
         public static string ImageName(ProcessorType processorType)
         {
-            return "IMAGE_NAME_" + Enum.GetName(typeof(ProcessorType), processorType).ToUpperInvariant();
+            return "IMAGE_NAME_" + ((int)processorType).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

@@ -123,6 +123,21 @@ namespace MelneTia.Components.AuditoryHardware
         {
         }
 
+        /// <summary>The ICS ID of the implant: the host's access to <see cref="IcsID"/>.</summary>
+        [Proxy]
+        public virtual int ImplantIcsID
+        {
+            get { return IcsID; }
+            set { IcsID = value; }
+        }
+
+        /// <summary>Makes the implant relock: the host's access to <see cref="ForceRelock"/>.</summary>
+        [Proxy]
+        public virtual void Relock()
+        {
+            ForceRelock();
+        }
+
         public virtual bool IsSetToMonitorLock()
         {
             return false;

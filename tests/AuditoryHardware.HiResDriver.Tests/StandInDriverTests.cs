@@ -40,7 +40,6 @@ namespace MelneTia.Components.AuditoryHardware.HiRes.Tests
 
     public class StandInDriverTests : StandInRig
     {
-        private static readonly BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
 
         [Theory]
         [InlineData("HIRES", typeof(HiResDriver))]
@@ -98,16 +97,14 @@ namespace MelneTia.Components.AuditoryHardware.HiRes.Tests
         {
             var processor = new StandInProcessor(ProcessorType.Milan) { IcsId = 0x2a5b };
             var driver = Online<HiResDriver>("HIRES", processor);
-            PropertyInfo icsId = typeof(DspDriverBase).GetProperty("IcsID", Hidden);
-
-            Assert.Equal(0x2a5b, icsId.GetValue(driver));
-            icsId.SetValue(driver, 0x1234);
-            Assert.Equal(0x1234, icsId.GetValue(driver));
+            Assert.Equal(0x2a5b, driver.ImplantIcsID);
+            driver.ImplantIcsID = 0x1234;
+            Assert.Equal(0x1234, driver.ImplantIcsID);
             Assert.Equal(new short[] { 0x12, 0x68 }, processor.Structure(GenericStructureType.Common, 0).Skip(0x15).Take(2));
 
             System.Threading.Thread.Sleep(processor.RelockTime + processor.RelockTime);
             int locks = driver.ReadLockCount();
-            typeof(DspDriverBase).GetMethod("ForceRelock", Hidden).Invoke(driver, null);
+            driver.Relock();
             Assert.False(driver.WaitForLock(TimeSpan.Zero));
             Assert.True(driver.WaitForLock(TimeSpan.FromSeconds(1)));
             Assert.Equal(locks + 1, driver.ReadLockCount());
