@@ -2,7 +2,7 @@ namespace MelneTia.Components.AuditoryHardware.NP
 {
     /// <summary>
     /// The common structure: stimulation RF level, groups, DAC set-up, implant (ICS) configuration, update
-    /// interval, stimulation type and the implant's ICS ID (words 0x15 and 0x16).
+    /// interval, stimulation type, the LED word of Pantera-like processors and the implant's ICS ID (words 0x15 and 0x16).
     /// </summary>
     public class CommonStructure : GenericStructureDriver.GenericStructure
     {
@@ -20,7 +20,8 @@ namespace MelneTia.Components.AuditoryHardware.NP
         private const int UseGeminiOffset = 0x0B;
         private const int StimTypeOffset = 0x0C;
         private const int StimPeriodOffset = 0x0D;
-        // words 0x0E to 0x14 are not used by the drivers
+        private const int BattBuzzerOffset = 0x0E;
+        // words 0x0F to 0x14 are not used by the drivers
         private const int ICSID_HighOffset = 0x15;
         private const int ICSID_LowOffset = 0x16;
         private const int SizeInWords = 0x17;
@@ -115,6 +116,13 @@ namespace MelneTia.Components.AuditoryHardware.NP
         {
             get { return this[StimPeriodOffset]; }
             set { this[StimPeriodOffset] = value; }
+        }
+
+        /// <summary>The LED enable bits of Pantera-like processors (see <see cref="StrategyCommon.BattBuzzer"/>).</summary>
+        public short BattBuzzer
+        {
+            get { return this[BattBuzzerOffset]; }
+            set { this[BattBuzzerOffset] = value; }
         }
 
         public short ICSID_High

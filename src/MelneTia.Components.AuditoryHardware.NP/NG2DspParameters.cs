@@ -193,30 +193,19 @@ namespace MelneTia.Components.AuditoryHardware.NP
             Common.CaseIE2 = GetCaseIE2(icsConfig);
             Common.ICSID_High = GetIcsIDHigh(icsConfig);
             Common.ICSID_Low = GetIcsIDLow(icsConfig);
+            Common.BattBuzzer = parameters.Common.BattBuzzer;
         }
 
         /// <summary>
-        /// Fills group structure g with the timing of the first channel of group g; a structure beyond the program's
-        /// groups takes the timing of channel g, so that every channel's timing is kept.
+        /// Fills group structure i with the timing of channel i, as the drivers read it back (channel i from
+        /// structure i); a group's timing is that of its first channel (see <see cref="GroupDataStructure"/>).
         /// </summary>
         protected void UpdateGroupStructure(StrategyParams parameters)
         {
-            for (int group = 0; group < NumberOfChannels; group++)
+            for (int i = 0; i < NumberOfChannels; i++)
             {
-                StrategyChannel timing = parameters.Channel(group);
-                if (group < parameters.Common.NumGroups)
-                {
-                    for (int i = 0; i < parameters.NumberOfChannels; i++)
-                    {
-                        if (parameters.Channel(i).Enabled && parameters.Channel(i).Group == group)
-                        {
-                            timing = parameters.Channel(i);
-                            break;
-                        }
-                    }
-                }
-                Groups[group].PulseWidth = GetPulseWidth(timing);
-                Groups[group].InterPulseInterval = timing.InterPulseInterval;
+                Groups[i].PulseWidth = GetPulseWidth(parameters.Channel(i));
+                Groups[i].InterPulseInterval = parameters.Channel(i).InterPulseInterval;
             }
         }
 
@@ -225,6 +214,7 @@ namespace MelneTia.Components.AuditoryHardware.NP
         {
             parameters.Common.NumGroups = Common.NumGroups;
             parameters.Common.UseGemini = Common.UseGemini != 0;
+            parameters.Common.BattBuzzer = Common.BattBuzzer;
             ExtractIcsConfigFromCommon(parameters.IcsConfig);
         }
 
@@ -320,9 +310,9 @@ namespace MelneTia.Components.AuditoryHardware.NP
                 Common.UpdateInterval,
                 StimFlags.CISframeLen,
                 StimFlags.GapBits).AppendLine();
-            for (int group = 0; group < Common.NumGroups; group++)
+            for (int i = 0; i < NumberOfChannels; i++)
             {
-                text.AppendFormat(CultureInfo.InvariantCulture, "group {0}: pulse width {1}, IPI {2}", group, Groups[group].PulseWidth, Groups[group].InterPulseInterval).AppendLine();
+                text.AppendFormat(CultureInfo.InvariantCulture, "channel {0}: pulse width {1}, IPI {2}", i, Groups[i].PulseWidth, Groups[i].InterPulseInterval).AppendLine();
             }
             for (int i = 0; i < table.Length; i++)
             {
