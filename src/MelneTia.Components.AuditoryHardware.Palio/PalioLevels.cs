@@ -3,113 +3,28 @@ using System;
 namespace MelneTia.Components.AuditoryHardware.Palio
 {
     /// <summary>A gain-control envelope gain in dB, one Palio gain parameter.</summary>
-    [Serializable]
-    public struct GcEkGainDb
+    public enum GcEkGainDb : short
     {
-        private readonly short value;
-
-        private GcEkGainDb(int value)
-        {
-            this.value = checked((short)value);
-        }
-
-        public static explicit operator GcEkGainDb(int value)
-        {
-            return new GcEkGainDb(value);
-        }
-
-        public static explicit operator int(GcEkGainDb gain)
-        {
-            return gain.value;
-        }
     }
 
     /// <summary>The soft envelope knee level in dB, one Palio gain parameter.</summary>
-    [Serializable]
-    public struct EkSoftLevelDb
+    public enum EkSoftLevelDb : short
     {
-        private readonly short value;
-
-        private EkSoftLevelDb(int value)
-        {
-            this.value = checked((short)value);
-        }
-
-        public static explicit operator EkSoftLevelDb(int value)
-        {
-            return new EkSoftLevelDb(value);
-        }
-
-        public static explicit operator int(EkSoftLevelDb level)
-        {
-            return level.value;
-        }
     }
 
     /// <summary>The mid envelope knee level in dB, one Palio gain parameter.</summary>
-    [Serializable]
-    public struct EkMidLevelDb
+    public enum EkMidLevelDb : short
     {
-        private readonly short value;
-
-        private EkMidLevelDb(int value)
-        {
-            this.value = checked((short)value);
-        }
-
-        public static explicit operator EkMidLevelDb(int value)
-        {
-            return new EkMidLevelDb(value);
-        }
-
-        public static explicit operator int(EkMidLevelDb level)
-        {
-            return level.value;
-        }
     }
 
     /// <summary>The last frequency band a program uses, one Palio gain parameter.</summary>
-    [Serializable]
-    public struct EndBand
+    public enum EndBand : short
     {
-        private readonly short value;
-
-        private EndBand(int value)
-        {
-            this.value = checked((short)value);
-        }
-
-        public static explicit operator EndBand(int value)
-        {
-            return new EndBand(value);
-        }
-
-        public static explicit operator int(EndBand band)
-        {
-            return band.value;
-        }
     }
 
     /// <summary>A microphone input gain setting, one Palio gain parameter.</summary>
-    [Serializable]
-    public struct InputGain
+    public enum InputGain : short
     {
-        private readonly short value;
-
-        private InputGain(int value)
-        {
-            this.value = checked((short)value);
-        }
-
-        public static explicit operator InputGain(int value)
-        {
-            return new InputGain(value);
-        }
-
-        public static explicit operator int(InputGain gain)
-        {
-            return gain.value;
-        }
     }
 
     /// <summary>
