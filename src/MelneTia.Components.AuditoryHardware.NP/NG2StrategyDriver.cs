@@ -42,6 +42,15 @@ namespace MelneTia.Components.AuditoryHardware.NP
             return (StrategyParams)CachedParameters.Clone();
         }
 
+        /// <summary>Sends the assigned hi side to DPP-like processors.</summary>
+        protected override void GoOnline()
+        {
+            if (ProcessorInfo.IsDppLike(ConnectedProcessorType))
+            {
+                SendAssignedHiSide(AssignedHiSide);
+            }
+        }
+
         protected virtual void PreprocessParams(StrategyParams parameters)
         {
         }
