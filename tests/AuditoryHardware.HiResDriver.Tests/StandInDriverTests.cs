@@ -77,7 +77,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes.Tests
         [Theory]
         [InlineData("C2EFI", ProcessorType.Milan, PalioHiSide.Right)]
         [InlineData("C2EFI", ProcessorType.Cochlear, null)]
-        [InlineData("HIRES", ProcessorType.Naida, null)]
+        [InlineData("HIRES", ProcessorType.Naida, PalioHiSide.Right)]
         public void OnlineLoadsTheProcessorsImageAndSendsTheHiSideToDppLike(string name, ProcessorType type, PalioHiSide? hiSide)
         {
             var processor = new StandInProcessor(type);
