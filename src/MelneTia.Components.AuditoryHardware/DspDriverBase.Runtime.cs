@@ -62,6 +62,7 @@ namespace MelneTia.Components.AuditoryHardware
                 throw new DriverException("No DSP image " + imageName + " for " + processor.Type);
             }
             ProgramInfo = new DspProgramInfo(new Version(resources.GetString(imageName + "_VERSION")));
+            mapDataX = mapDataY = null;
             if (ProcessorInfo.IsPanteraLike(processor.Type) && processor.Platform == DSPPlatformType.Raystar)
             {
                 string wolverineName = GetWolverineImageFileName(processor);

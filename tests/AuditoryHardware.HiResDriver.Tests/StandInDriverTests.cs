@@ -147,6 +147,9 @@ namespace MelneTia.Components.AuditoryHardware.HiRes.Tests
             Assert.Equal(int.MaxValue, driver.GetWolverineMapAddress("NoSuchSymbol", 0));
             driver.TakeOffline();
             Assert.Null(driver.GetWolverineMapDataX());
+            driver.Connect(new DriverDeviceChain(new StandInProcessor(ProcessorType.Milan)));
+            driver.BringOnline();
+            Assert.Null(driver.GetWolverineMapDataY());
         }
 
         [Fact]
