@@ -185,6 +185,9 @@ namespace MelneTia.Components.AuditoryHardware.HiRes.Tests
             Assert.Equal(words, stimFlags[1]);
             Assert.Equal(pauses, Enumerable.Range(0, words / 2).Count(e => (table[2 * e] & 0x002) != 0));
             Assert.Equal(pauses, stimFlags[4]);
+            // every entry of an electrode (delays aside) takes the electrode's one amplitude index
+            Assert.All(Enumerable.Range(0, words / 2).Where(e => (table[2 * e] & 0x080) == 0).GroupBy(e => table[2 * e + 1] & 0x00F),
+                entries => Assert.Single(entries.Select(e => table[2 * e + 1] & 0x0F0).Distinct()));
         }
 
         [Theory]

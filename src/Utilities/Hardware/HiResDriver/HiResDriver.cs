@@ -1794,7 +1794,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                         {
                             electrodeIndex = electrode;
                         }
-                        pulseTable.AppendZero((int)group.electrodesList[iZero], electrodeIndex, 0);
+                        pulseTable.AppendZero(electrodeToFirstTableIndex[electrode], electrodeIndex, 0);
                     }
                     addZeroTheLongWay = true;
                 }
