@@ -39,8 +39,10 @@ namespace MakeDspResources
                 File.WriteAllLines(name + ".img", new[] { Version }.Concat(Enumerable.Repeat("0000", ImageWords)));
                 File.WriteAllLines(name + ".map", Map);
             }
+            string previous = Environment.CurrentDirectory;
             Environment.CurrentDirectory = work; // keeps the recorded source file names relative
             HiResDriver.WriteResourceFile("images", new Writer(new ResourceWriter(output), "images"));
+            Environment.CurrentDirectory = previous; // the work folder can't be deleted while it is the current directory
             Directory.Delete(work, true);
         }
 
