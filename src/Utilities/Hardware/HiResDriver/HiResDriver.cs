@@ -483,8 +483,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 
             FilterSet filterSet = new FilterSet(numberOfChannels);
 
-            var fileStream = new FileStream(fileNamePath, FileMode.Open, FileAccess.Read);
-            var streamReader = new StreamReader(fileStream);
+            var streamReader = new StringReader(File.ReadAllText(fileNamePath));
             string line = streamReader.ReadLine();
             if (line != "[Filter Coefficients]")
             {
