@@ -28,8 +28,9 @@ namespace MelneTia.Components.AuditoryHardware.Advanced
         }
 
         public ReadEfiException(ReadEfiFailureReason failureReason, string message, Exception innerException)
-            : this(failureReason, message + " (" + innerException.Message + ")")
+            : base(message + " (" + innerException.Message + ")", innerException)
         {
+            FailureReason = failureReason;
         }
 
         public ReadEfiFailureReason FailureReason { get; private set; }

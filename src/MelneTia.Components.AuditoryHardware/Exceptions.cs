@@ -23,6 +23,11 @@ namespace MelneTia.Components.AuditoryHardware
             : base(message)
         {
         }
+
+        public DriverException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
     }
 
     /// <summary>The DSP program rejected a user command.</summary>
