@@ -1459,7 +1459,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                 if ((GetProcessorPlatform(processorType) == DSPPlatformType.Pantera) ||
                     (GetProcessorPlatform(processorType) == DSPPlatformType.Raystar))
                 {
-                    relevantHighPowerMask = HiResNumAmplitudes;
+                    relevantHighPowerMask = HighPowerFlag;
                 }
                 else
                 {
@@ -1774,7 +1774,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                         numDelayWords++;
                     }
                 }
-                Int16 padCOunt = numDelayWords;
+                Int16 padCount = numDelayWords;
 
                 bool addZeroTheLongWay = false;
                 if ((numDelayWords == 0) && (nextGroupValue == 0))
@@ -1798,12 +1798,12 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                     addZeroTheLongWay = true;
                 }
 
-                for (int iPairedElectrode = 0; iPairedElectrode < parameters.Common.NumGroups; iPairedElectrode++)
+                for (int groupIndex = 0; groupIndex < parameters.Common.NumGroups; groupIndex++)
                 {
-                    var group = groups[iPairedElectrode];
+                    var group = groups[groupIndex];
                     // in the last group, the zero is skipped when it was already
                     // appended the long way
-                    bool isLastGroup = (iPairedElectrode == (parameters.Common.NumGroups - 1));
+                    bool isLastGroup = (groupIndex == (parameters.Common.NumGroups - 1));
                     bool delayShortcut;
                     if (isLastGroup == true)
                     {
@@ -1948,7 +1948,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                 stimFlags.GapBits = (Int16)(numberOfPauses * parameters.IcsConfig.UpdateInterval - stimFlags.CISframeLen * 12);
                 if (ProcessorInfo.IsPanteraLike(processorType))
                 {
-                    UpdateFrameDescriptorParams(dspParameters, parameters, numberOfPauses, padCOunt);
+                    UpdateFrameDescriptorParams(dspParameters, parameters, numberOfPauses, padCount);
                 }
                 stimFlags.nChans = 0;
                 stimFlags.BinAvgScale = 0;
@@ -2198,7 +2198,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
             private void ExtractFromEnabledRFOptFlagWord(Int16 enableRFOptFlagWord, StrategyCommon common)
             {
                 common.EnableRFOptFlag = (RFOptType)(enableRFOptFlagWord & 0x0f);
-                common.PowerMode = (enableRFOptFlagWord & HiResNumAmplitudes) != 0 ? PowerModeType.High : PowerModeType.Low;
+                common.PowerMode = (enableRFOptFlagWord & HighPowerFlag) != 0 ? PowerModeType.High : PowerModeType.Low;
             }
 
             private void ExtractFromGroupStructure(StrategyParams parameters)
@@ -2495,28 +2495,28 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                 double calibrationFrameTotalTime = numPauses * dspParameters.FrameDescrParams.CalibrationPulseTablePeriod * ICSBitTimeUs;
 
                 double totalTimeForFrame = regularFrameTotalTime - overheadTimeForFrame;
-                double frameOblivion = totalTimeForFrame / ICSBitTimeUs;
-                double frameOblivionInWords = frameOblivion / BitsPerAmplitude;
+                double frameIdleBits = totalTimeForFrame / ICSBitTimeUs;
+                double frameIdleWords = frameIdleBits / BitsPerAmplitude;
 
-                Int32 wordsOblivion = (Int32)frameOblivionInWords;
-                Int32 bitsOblivion = (Int32)((frameOblivionInWords - wordsOblivion) * BitsPerAmplitude + 0.5);
+                Int32 nopWords = (Int32)frameIdleWords;
+                Int32 gapBits = (Int32)((frameIdleWords - nopWords) * BitsPerAmplitude + 0.5);
 
                 double calibrationTotalTimeForFrame = calibrationFrameTotalTime - overheadTimeForFrame;
-                double calibrationFrameOblivion = calibrationTotalTimeForFrame / ICSBitTimeUs;
-                double calibrationFrameOblivionInWords = calibrationFrameOblivion / BitsPerAmplitude;
+                double calibrationFrameIdleBits = calibrationTotalTimeForFrame / ICSBitTimeUs;
+                double calibrationFrameIdleWords = calibrationFrameIdleBits / BitsPerAmplitude;
 
-                Int32 calibrationWordsOblivion = (Int32)calibrationFrameOblivionInWords;
-                Int32 calibrationBitsOblivion = (Int32)((calibrationFrameOblivionInWords - calibrationWordsOblivion) * BitsPerAmplitude + 0.5);
+                Int32 calibrationNopWords = (Int32)calibrationFrameIdleWords;
+                Int32 calibrationGapBits = (Int32)((calibrationFrameIdleWords - calibrationNopWords) * BitsPerAmplitude + 0.5);
 
                 FrameDescrParamsStructure frameDescrParams = dspParameters.FrameDescrParams;
-                frameDescrParams.NopWords = (Int16)wordsOblivion;
-                frameDescrParams.GapBits = (Int16)bitsOblivion;
+                frameDescrParams.NopWords = (Int16)nopWords;
+                frameDescrParams.GapBits = (Int16)gapBits;
                 frameDescrParams.AmplitudeWords1 = HiResNumAmplitudes;
                 frameDescrParams.AmplitudeWords2 = 0;
                 frameDescrParams.NumPauses = (Int16)numPauses;
                 frameDescrParams.PulseTablePadCount = (Int16)padCount;
-                frameDescrParams.CalibrationNopWords = (Int16)calibrationWordsOblivion;
-                frameDescrParams.CalibrationGapBits = (Int16)calibrationBitsOblivion;
+                frameDescrParams.CalibrationNopWords = (Int16)calibrationNopWords;
+                frameDescrParams.CalibrationGapBits = (Int16)calibrationGapBits;
             }
 
             private void UpdatePantera(StrategyCommon common, ProcessorType processorType)

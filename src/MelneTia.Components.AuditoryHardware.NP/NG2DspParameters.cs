@@ -16,7 +16,7 @@ namespace MelneTia.Components.AuditoryHardware.NP
         private const short MonitorLockStimRF = 15;
         private const short HalfWaveRectification = 1;
         private const int RFOptTypeMask = 0x0f;
-        private const int HighPowerFlag = 0x10;
+        protected const int HighPowerFlag = 0x10;
         private const double MinimumTankVoltage = 3.0;
         private const double TankVoltageSpan = 17.5;
         private const int NumberOfElectrodes = 16;
