@@ -295,7 +295,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                     moParamsDSP.Common.WriteFields(true, 0x15, 0x2);
 
                     // need this since the Update ICSid needs to reset the relock variables
-                    moParamsDSP.RFOptimization.WriteField(true, (short)17);
+                    moParamsDSP.RFOptimization.WriteField(true, 17);
                 }
 
                 DriverIcsConfig.ICSID_High = nICSHigh;
@@ -306,7 +306,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 
         protected override void ForceRelock()
         {
-            moParamsDSP.RFOptimization.WriteField(true, (short)17);
+            moParamsDSP.RFOptimization.WriteField(true, 17);
         }
 
         public override bool IsSetToMonitorLock()
@@ -389,9 +389,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
             }
 
             // Convert MonitorLock reading to volts
-            double dblRetVal = (data / 255.0) * 17.5 + 3;
-
-            return dblRetVal;
+            return (data / 255.0) * 17.5 + 3;
         }
 
         [Proxy]
@@ -1135,14 +1133,14 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                     lastFilterIndex += (Int16)(channelEnabled[i] ? 1 : 0);
                 }
 
-                Int16 numChanGroups = (Int16)(isPaired ? Convert.ToInt16(Math.Ceiling(Convert.ToDouble(lastFilterIndex) / 2.0)) : lastFilterIndex);
+                Int16 numChanGroups = isPaired ? Convert.ToInt16(Math.Ceiling(Convert.ToDouble(lastFilterIndex) / 2.0)) : lastFilterIndex;
                 Int16 curChanGroup = 0;
 
                 for (int j = 0; j < 16; j++)
                 {
                     if (channelEnabled[j])
                     {
-                        channelGroups[j] = (Int16)curChanGroup;
+                        channelGroups[j] = curChanGroup;
                         curChanGroup = (Int16)((curChanGroup + 1) % numChanGroups);
                     }
                     else
@@ -1286,12 +1284,12 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                 get
                 {
                     return new MapParamsStructure(
-                        (int)mcl,
-                        (int)thresh,
-                        (int)ulclmap,
-                        (int)ulclraw,
-                        (int)gain,
-                        (int)idr);
+                        mcl,
+                        thresh,
+                        ulclmap,
+                        ulclraw,
+                        gain,
+                        idr);
                 }
             }
         }
@@ -1623,7 +1621,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                     CheckArgument("MapParams:ULCL", iMapParams.Ulcl, 0, 0x7fff);
                     CheckArgument("MapParams:gain", iMapParams.Gain, 256, 0x4000);
                     CheckArgument("MapParams:IDR", iMapParams.Idr, 2000, 8000);
-                    CheckArgument("MapParams:Enable", (int)channelEnabled, 0, 0x04);
+                    CheckArgument("MapParams:Enable", channelEnabled, 0, 0x04);
 
                     iChannel.ULCL = (Int16)iMapParams.Ulcl;
                     iChannel.TCALC = (Int16)(iMapParams.Threshold >> 2);
@@ -1762,8 +1760,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                     }
                 }
 
-                Int16 numberOfPauses = 0;
-                numberOfPauses = CalculatePulseTablePauses(groups);
+                Int16 numberOfPauses = CalculatePulseTablePauses(groups);
 
                 Int16 numDelayWords = 0;
                 if ((numberOfPauses * parameters.IcsConfig.UpdateInterval) < 216)
@@ -1835,11 +1832,11 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                             {
                                 case PulseTableState.Negative:
                                     pulseTable.AppendNegative(electrodeToFirstTableIndex[electrode], tableElectrode, 0,
-                                                              (int)parameters.GetChannelRange(electrode));
+                                                              parameters.GetChannelRange(electrode));
                                     break;
                                 case PulseTableState.Positive:
                                     pulseTable.AppendPositive(electrodeToFirstTableIndex[electrode], tableElectrode, 0,
-                                                              (int)parameters.GetChannelRange(electrode));
+                                                              parameters.GetChannelRange(electrode));
                                     break;
                                 case PulseTableState.Zero:
                                     // if this is the last group to append and the zero was already
@@ -2660,8 +2657,8 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                                                   common.PalioGainParameters.HiProgramGains[i].FrequencyBandGains[j].Mpo,
                                                   processorType, j)
                                               : (Byte[])common.PalioGainParameters.HiProgramGains[i].FrequencyBandGains[j].Mpo;
-                        PalioGainParams[i].SetGainParameter(22 + j * 2, (Int32)mpoBytes[0]);
-                        PalioGainParams[i].SetGainParameter(23 + j * 2, (Int32)mpoBytes[1]);
+                        PalioGainParams[i].SetGainParameter(22 + j * 2, mpoBytes[0]);
+                        PalioGainParams[i].SetGainParameter(23 + j * 2, mpoBytes[1]);
                         PalioGainParams[i].SetGainParameter(32 + j, (Int32)common.PalioGainParameters.HiProgramGains[i].FrequencyBandGains[j].EkSoft);
                         PalioGainParams[i].SetGainParameter(37 + j, (Int32)common.PalioGainParameters.HiProgramGains[i].FrequencyBandGains[j].EkMid);
                         PalioGainParams[i].SetGainParameter(42 + j, (Int32)common.PalioGainParameters.HiProgramGains[i].FrequencyBandGains[j].GMax);
