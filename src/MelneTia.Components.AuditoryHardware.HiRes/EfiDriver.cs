@@ -151,7 +151,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 		{
 			try
 			{
-				if( EfiDspOpCode.IsDefined( typeof( EfiDspOpCode ), (EfiDspOpCode)command ) )
+				if( Enum.IsDefined( typeof( EfiDspOpCode ), (EfiDspOpCode)command ) )
 				{
 					return	( ((EfiDspOpCode)command).ToString() );
 				}
@@ -190,9 +190,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
                 if (DriverDeviceChain == null)
                     return DefaultRelockDelay;
 
-                int delay = ProcessorInfo.IsDppLike(DriverDeviceChain.ConnectedProcessorType) ? DppProcessorRelockDelay : NonDppProcessorRelockDelay;
-
-                return delay;
+                return ProcessorInfo.IsDppLike(DriverDeviceChain.ConnectedProcessorType) ? DppProcessorRelockDelay : NonDppProcessorRelockDelay;
             }
         }
 
@@ -436,7 +434,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 	    {
             var stimStruct = new StimFlagsStructure(this);
             stimStruct.PTlength = pTableLength;
-            stimStruct.SEQlength = DefaultInitialRfLevel;
+            stimStruct.SEQlength = 15;
             stimStruct.SEQzeroes = 0;
             stimStruct.StimTableValid = 1;
 	            
@@ -692,16 +690,16 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 
         private int GetLowestRFlevel()
         {
-            // 15 is the max spinaBifidaTest value.
-            int spinaBifidaTest = 15;
+            // 15 is the max RF level.
+            int maxRfLevel = 15;
             short[] countArray = GetGenericStructureFields(GenericStructureType.FigParams, 0, 16);
 
-            for (int i = 0; i < spinaBifidaTest; ++i)
+            for (int i = 0; i < maxRfLevel; ++i)
             {
                 if (countArray[i] != 0)
                     return i;
             }
-            return spinaBifidaTest;
+            return maxRfLevel;
         }
 
         private int MeasureBestBacktelRfLevelUsingPoem()
@@ -810,7 +808,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 
 			            StopStimulation();
 
-			            SendUserCommand((short) 0xf7, new short[] {});
+			            SendUserCommand((short)EfiDspOpCode.Done_With_Imp_Btel, new short[] {});
 			        } while (!goodData && attempt < 2);
 			    }
 			    catch (LockStatusPolicyException ex)
@@ -830,10 +828,10 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 		{
 			StopStimulation();
 
-			SendUserCommand((short) 0xf7, new short[] {});
+			SendUserCommand((short)EfiDspOpCode.Done_With_Imp_Btel, new short[] {});
         }
 
-	    private void WirteIcsDataForTesting(short ramLength)
+	    private void WriteIcsDataForTesting(short ramLength)
 	    {
             short x = 0;
             short temp = 0x1fd;
@@ -860,7 +858,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
             UserCommandResponse response;
             try
             {
-                response = SendUserCommand((short) 0xf4, new short[] {});
+                response = SendUserCommand((short)EfiDspOpCode.START_IMPMEASURE, new short[] {});
             }
             catch (UserCommandException e)
             {
@@ -1000,7 +998,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 			
 			if( !forceSingleWordRead )
 			{
-				UserCommandResponse response = SendUserCommand( (short)DspOpCode.READ_IMP_PARAMS, new short[] { } );
+				UserCommandResponse response = SendUserCommand( DspOpCode.READ_IMP_PARAMS, new short[] { } );
 	
 				if( response.ResultCode != DspProgramReturnCode.Success )
 				{
@@ -1024,12 +1022,12 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 			
 			if( !forceSingleWordRead )
 			{
-				UserCommandResponse response = SendUserCommand( (short)DspOpCode.READ_IMP_PARAMS, new short[] { } );
+				UserCommandResponse response = SendUserCommand( DspOpCode.READ_IMP_PARAMS, new short[] { } );
 				
 				if( response.ResultCode != DspProgramReturnCode.Success )
 				{
 					ImpedanceErrorCleanup();
-					throw new DriverException( string.Format("Impedances failed during Measurement with SLP return code: " + response.ResultCode ) );
+					throw new DriverException( String.Format( "Impedances failed during Measurement with SLP return code: {0}", response.ResultCode ) );
 				}
 			}
 			
@@ -1127,18 +1125,18 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 			
 			bool	byWord = forceSingleWordRead;
 			
-			UserCommandResponse response = SendUserCommand( (short)DspOpCode.GET_IMP_DATA, new short[] { } );
+			UserCommandResponse response = SendUserCommand( DspOpCode.GET_IMP_DATA, new short[] { } );
 			
 			if( response.ResultCode == DspProgramReturnCode.Success )
 			{
 				if( !forceSingleWordRead )
 				{
 					// Read all the impedance values as a one block read.
-					short[] ImpendanceReadResults = new short[ 10 ];
+					short[] impedanceReadResults;
 					int readCntrAddress = GetMapAddress( "ImpReadCntr" );
-					ReadRam( readCntrAddress, 1, out ImpendanceReadResults );
+					ReadRam( readCntrAddress, 1, out impedanceReadResults );
 					
-					if( ImpendanceReadResults[ 0 ] == 0x1F8 ) 
+					if( impedanceReadResults[ 0 ] == 0x1F8 ) 
 					{
 						// Good read of the impedances.
 						int ImpStart = GetMapAddress( "Ptable" ) + IMP_POSITION_IN_S2_IMAGE;
@@ -1170,7 +1168,7 @@ namespace MelneTia.Components.AuditoryHardware.HiRes
 						efiData[ i ] = temp;
 					}
 
-					short[] dataBuf = new short[ 1 ];
+					short[] dataBuf;
 					ReadRam( GetMapAddress( "ImpVPreading" ), 1, out dataBuf );
 					efiData[ 136 ] = dataBuf[ 0 ];
 				}
