@@ -4,6 +4,10 @@ using MelneTia.Components.AuditoryHardware.NP;
 using MelneTia.CoreEngine;
 using Xunit;
 
+// HiResDriver loads its filter tables into static fields on first use, unguarded; the tests run one at a time
+// so that no two of them load the tables at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelneTia.Components.AuditoryHardware.HiRes.Tests
 {
     public class DriverTests
